@@ -1,0 +1,244 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Configuration;
+using System.Data;
+using MySql.Data.MySqlClient;
+using System.Security.Cryptography.X509Certificates;
+
+/// <summary>
+/// MySQL access helpers; each call opens its own connection and closes it before returning.
+/// </summary>
+public class DBmanager
+{
+    public static string getConString()
+    {
+        return getApp("ConnectionString_local");
+    }
+
+    public static string getApp(string str)
+    {
+        return ConfigurationManager.AppSettings[str];
+    }
+
+    public static void setApp(string strKey, string strValue)
+    {
+        // Changes only the in-memory settings for this process; nothing is written back to the
+        // config file.
+        ConfigurationManager.AppSettings.Set(strKey, strValue);
+    }
+
+    /// <summary>
+    /// A GUID with its dashes removed gives a 32-character hex string used as a unique name.
+    /// </summary>
+    public static string getHash()
+    {
+        string getFileName = Util.GetString(Guid.NewGuid()).Replace("-", "");
+        return getFileName;
+    }
+
+    public static MySqlConnection GetMySqlCon()
+    {
+        MySqlConnection con = new MySqlConnection(DBmanager.getConString());
+        return con;
+    }
+
+    /// <summary>
+    /// The connection is opened before the try, so a failed Open skips the finally block.
+    /// </summary>
+    public static string exeScalar(string qstr)
+    {
+        MySqlConnection con = new MySqlConnection(DBmanager.getConString());
+        MySqlCommand cmd = new MySqlCommand();
+        cmd.CommandText = qstr;
+        cmd.CommandType = CommandType.Text;
+        cmd.Connection = con;
+        con.Open();
+        string str = "";
+        try
+        {
+            str = Util.GetString(cmd.ExecuteScalar());
+        }
+        finally
+        {
+            if (con.State == ConnectionState.Open)
+            {
+                con.Close();
+                con.Dispose();
+            }
+        }
+        return str;
+    }
+
+    /// <summary>
+    /// Runs raw SQL text; any value placed in strQuery goes into the statement as is.
+    /// </summary>
+    public DataTable GetDataTable(string strQuery)
+    {
+        MySqlConnection con = Util.GetMySqlCon();
+        if (con.State == ConnectionState.Closed)
+            con.Open();
+
+        DataTable Dt = new DataTable();
+        // Takes the first result set only; a query that returns no result set throws here and the
+        // connection is never closed.
+        Dt = MySqlHelper.ExecuteDataset(con, CommandType.Text, strQuery).Tables[0];
+
+        if (con.State == ConnectionState.Open)
+            con.Close();
+
+        if (con != null)
+        {
+            con.Dispose();
+            con = null;
+        }
+
+        return Dt;
+    }
+
+    public DataTable GetDataTable(string strQuery, params MySqlParameter[] parameters)
+    {
+        MySqlConnection con = Util.GetMySqlCon();
+        if (con.State == ConnectionState.Closed)
+            con.Open();
+
+        DataTable Dt = new DataTable();
+        using (MySqlCommand cmd = new MySqlCommand(strQuery, con))
+        {
+            cmd.CommandType = CommandType.Text;
+            if (parameters != null)
+                cmd.Parameters.AddRange(parameters);
+            using (MySqlDataAdapter da = new MySqlDataAdapter(cmd))
+            {
+                da.Fill(Dt);
+            }
+        }
+
+        if (con.State == ConnectionState.Open)
+            con.Close();
+
+        if (con != null)
+        {
+            con.Dispose();
+            con = null;
+        }
+
+        return Dt;
+    }
+
+    public string ExecuteScalar(string strQuery)
+    {
+        MySqlConnection con = Util.GetMySqlCon();
+
+        if (con.State == ConnectionState.Closed)
+            con.Open();
+
+        string s = Util.GetString(MySqlHelper.ExecuteScalar(con, CommandType.Text, strQuery));
+
+        if (con.State == ConnectionState.Open)
+            con.Close();
+
+        if (con != null)
+        {
+            con.Dispose();
+            con = null;
+        }
+
+        return s;
+    }
+
+
+    /// <summary>
+    /// Commits only when at least one row is affected; zero rows rolls back and returns false, so
+    /// callers cannot tell "no match" from "not applied".
+    /// </summary>
+    public bool ExecuteDML(string strQuery)
+    {
+        MySqlConnection con = Util.GetMySqlCon();
+
+        if (con.State == ConnectionState.Closed)
+        {
+            con.Open();
+        }
+        
+        MySqlTransaction MyTrans = con.BeginTransaction();
+        // An exception here leaves the transaction and connection open, since no try/finally wraps
+        // it.
+        int Result = MySqlHelper.ExecuteNonQuery(MyTrans, CommandType.Text, strQuery);
+
+
+        if (Result > 0)
+        {
+            MyTrans.Commit();
+            MyTrans.Dispose();
+
+            if (con.State == ConnectionState.Open)
+            {
+                con.Close();
+                con.Dispose();
+            }
+            return true;
+        }
+        else
+        {
+            MyTrans.Rollback();
+            MyTrans.Dispose();
+
+            if (con.State == ConnectionState.Open)
+            {
+                con.Close();
+                con.Dispose();
+            }
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Parameterised form of ExecuteDML with the same rule: commit on more than zero rows,
+    /// otherwise roll back and return false.
+    /// </summary>
+    public bool ExecuteDML(string strQuery, params MySqlParameter[] parameters)
+    {
+        MySqlConnection con = Util.GetMySqlCon();
+
+        if (con.State == ConnectionState.Closed)
+        {
+            con.Open();
+        }
+
+        MySqlTransaction MyTrans = con.BeginTransaction();
+        int Result;
+        using (MySqlCommand cmd = new MySqlCommand(strQuery, con, MyTrans))
+        {
+            cmd.CommandType = CommandType.Text;
+            if (parameters != null)
+                cmd.Parameters.AddRange(parameters);
+            Result = cmd.ExecuteNonQuery();
+        }
+
+        if (Result > 0)
+        {
+            MyTrans.Commit();
+            MyTrans.Dispose();
+
+            if (con.State == ConnectionState.Open)
+            {
+                con.Close();
+                con.Dispose();
+            }
+            return true;
+        }
+        else
+        {
+            MyTrans.Rollback();
+            MyTrans.Dispose();
+
+            if (con.State == ConnectionState.Open)
+            {
+                con.Close();
+                con.Dispose();
+            }
+            return false;
+        }
+    }
+}
