@@ -23,9 +23,12 @@ public class DBmanager
 
     public static void setApp(string strKey, string strValue)
     {
-        // Changes only the in-memory settings for this process; nothing is written back to the
-        // config file.
-        ConfigurationManager.AppSettings.Set(strKey, strValue);
+        // Writes the setting to the exe's config file and reloads it, so getApp sees the new value.
+        Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+        config.AppSettings.Settings.Remove(strKey);
+        config.AppSettings.Settings.Add(strKey, strValue);
+        config.Save(ConfigurationSaveMode.Modified);
+        ConfigurationManager.RefreshSection("appSettings");
     }
 
     /// <summary>
@@ -82,7 +85,7 @@ public class DBmanager
         DataTable Dt = new DataTable();
         // Takes the first result set only; a query that returns no result set throws here and the
         // connection is never closed.
-        Dt = MySqlHelper.ExecuteDataset(con, CommandType.Text, strQuery).Tables[0];
+        Dt = MySqlHelper.ExecuteDataset(con, strQuery).Tables[0];
 
         if (con.State == ConnectionState.Open)
             con.Close();
@@ -133,7 +136,7 @@ public class DBmanager
         if (con.State == ConnectionState.Closed)
             con.Open();
 
-        string s = Util.GetString(MySqlHelper.ExecuteScalar(con, CommandType.Text, strQuery));
+        string s = Util.GetString(MySqlHelper.ExecuteScalar(con, strQuery));
 
         if (con.State == ConnectionState.Open)
             con.Close();
@@ -164,7 +167,7 @@ public class DBmanager
         MySqlTransaction MyTrans = con.BeginTransaction();
         // An exception here leaves the transaction and connection open, since no try/finally wraps
         // it.
-        int Result = MySqlHelper.ExecuteNonQuery(MyTrans, CommandType.Text, strQuery);
+        int Result = MySqlHelper.ExecuteNonQuery(con, strQuery);
 
 
         if (Result > 0)

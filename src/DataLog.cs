@@ -89,8 +89,8 @@ public class DataLog
                 return;
             }
 
-            // Values are not escaped, so a value holding ',' or ':' splits into extra fields when
-            // read back by Read_ResultLog.
+            // Values are not escaped, so a value holding ',' splits into extra fields when read
+            // back by Read_ResultLog.
             foreach (DataRow dr in dt.Rows)
             {
                 string strTxt = "";
@@ -160,10 +160,9 @@ public class DataLog
                         DataRow dr = dt.NewRow();
                         for (int j = 0; j < txt.Length; j++)
                         {
-                            // Each field is split at ':' and only the first two parts are kept, so
-                            // "a:b:c" stores "b"; a field with no ':' throws and stops the rest of
-                            // the file.
-                            dr[txt[j].Split(':')[0]] = txt[j].Split(':')[1];
+                            // Each field is split at its first ':' only, so "a:b:c" stores "b:c"; a
+                            // field with no ':' throws and stops the rest of the file.
+                            dr[txt[j].Split(':')[0]] = txt[j].Split(new char[] { ':' }, 2)[1];
                         }
 
                         dt.Rows.Add(dr);
@@ -263,7 +262,7 @@ public class DataLog
                         DataRow dr = dt.NewRow();
                         for (int j = 0; j < txt.Length; j++)
                         {
-                            dr[txt[j].Split(':')[0]] = txt[j].Split(':')[1];
+                            dr[txt[j].Split(':')[0]] = txt[j].Split(new char[] { ':' }, 2)[1];
                         }
 
                         dt.Rows.Add(dr);

@@ -36,7 +36,7 @@ public class EmailSender
         {
             // The ping is sent with a 10 ms timeout, so a slow reply counts as no connection and
             // the whole cycle is skipped.
-            string host = "google.com";
+            string host = Util.getApp("PingHost");
             System.Net.NetworkInformation.Ping p = new System.Net.NetworkInformation.Ping();
             System.Net.NetworkInformation.PingReply reply = p.Send(host, 10);
             return reply.Status == System.Net.NetworkInformation.IPStatus.Success;
@@ -92,14 +92,13 @@ public class EmailSender
                 {
                     string typeOfCC;
 
-                    // isDoctor is always the empty string, which differs from "0", so every
-                    // non-panel row is treated as "Doctor" and the "Patient" branch is never
-                    // reached.
+                    // isDoctor is the empty string from the query, so only "1" counts as a
+                    // doctor; other non-panel rows are "Patient".
                     if(Util.GetString(dt["isPanel"]).Trim() != "0")
                     {
                         typeOfCC = "Panel";
                     }
-                    else if (Util.GetString(dt["isDoctor"]).Trim() != "0")
+                    else if (Util.GetString(dt["isDoctor"]).Trim() == "1")
                     {
                         typeOfCC = "Doctor";
                     }
@@ -261,9 +260,6 @@ public class EmailSender
                 // Marks the whole ledger failed (-1), which the query picks up again today, so
                 // failures are retried on every tick until midnight.
                 db.ExecuteDML("update email_record set isSent=-1,dtSent=now() where LedgerTransactionNo=@LedgerTransactionNo", new MySqlParameter("@LedgerTransactionNo", LedgerTransactionNo));
-                // The rethrow stops the sendmailnow loop and is then logged a second time under
-                // "Error".
-                throw ex;
             }
         }
         else

@@ -10,6 +10,7 @@ using System.ServiceProcess;
 using System.Text;
 using System.Threading;
 using System.Timers;
+using System.Web;
 using Timer = System.Timers.Timer;
 using MySql.Data.MySqlClient;
 
@@ -157,6 +158,7 @@ public class SyncResult
 
                     if (httpResponse.StatusCode == HttpStatusCode.OK)
                     {
+                        httpResponse.Close();
                         dl.strPrefix = "Success";
                         dl.GeneralLog(DateTime.Now.ToString() + " Data send in base64; LabNo:" + dtRow["LedgerTransactionNo"].ToString());
 
@@ -229,6 +231,7 @@ public class SyncResult
                                 dl.GeneralLog(DateTime.Now.ToString() + " Data send in JSON; LabNo:" + dtRow["LedgerTransactionNo"].ToString());
 
                                 var streamReader = new StreamReader(httpResponse.GetResponseStream()).ReadToEnd();
+                                httpResponse.Close();
 
                                 conn.Close();
                                 conn.Dispose();
@@ -321,6 +324,7 @@ public class SyncResult
                         dl.GeneralLog(DateTime.Now.ToString() + " Sample Lab Receive; Test_ID:" + dtRow["Test_ID"].ToString());
 
                         var streamReader = new StreamReader(httpResponse.GetResponseStream()).ReadToEnd();
+                        httpResponse.Close();
 
                         StringBuilder strQuery = new StringBuilder();
                         con.Close();
@@ -418,6 +422,7 @@ public class SyncResult
                         dl.GeneralLog(DateTime.Now.ToString() + " Sample Rejection; LabNo:" + dtRow["Test_ID"].ToString());
 
                         var streamReader = new StreamReader(httpResponse.GetResponseStream()).ReadToEnd();
+                        httpResponse.Close();
 
                         StringBuilder strQuery = new StringBuilder();
 
@@ -477,9 +482,8 @@ public class SyncResult
      
 
     /// <summary>
-    /// Builds a JSON array from the table with every value written as a string. Values are not
-    /// escaped, so a quote or backslash in the data produces invalid JSON. Returns null when the
-    /// table has no rows.
+    /// Builds a JSON array from the table with every value written as an escaped string. Returns
+    /// null when the table has no rows.
     /// </summary>
     public String DataTableToJsonObj(DataTable dt)
     {
@@ -499,11 +503,11 @@ public class SyncResult
                     // trailing comma.
                     if (j < ds.Tables[0].Columns.Count - 1)
                     {
-                        JsonString.Append("\"" + ds.Tables[0].Columns[j].ColumnName.ToString() + "\":" + "\"" + ds.Tables[0].Rows[i][j].ToString() + "\",");
+                        JsonString.Append("\"" + HttpUtility.JavaScriptStringEncode(ds.Tables[0].Columns[j].ColumnName.ToString()) + "\":" + "\"" + HttpUtility.JavaScriptStringEncode(ds.Tables[0].Rows[i][j].ToString()) + "\",");
                     }
                     else if (j == ds.Tables[0].Columns.Count - 1)
                     {
-                        JsonString.Append("\"" + ds.Tables[0].Columns[j].ColumnName.ToString() + "\":" + "\"" + ds.Tables[0].Rows[i][j].ToString() + "\"");
+                        JsonString.Append("\"" + HttpUtility.JavaScriptStringEncode(ds.Tables[0].Columns[j].ColumnName.ToString()) + "\":" + "\"" + HttpUtility.JavaScriptStringEncode(ds.Tables[0].Rows[i][j].ToString()) + "\"");
                     }
                 }
                 /*end Of String*/

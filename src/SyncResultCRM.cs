@@ -5,6 +5,7 @@ using System.Data.OleDb;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security;
 using System.ServiceProcess;
 using System.Text;
 using System.Threading;
@@ -97,11 +98,11 @@ public class SyncResultCRM
                     // Columns are read by position, so the procedure's column order is part of
                     // this contract. Column 3, the lab number, is also the LedgerTransactionNo key
                     // used in the update below.
-                    xmlStr.Append("<FL val='CustomModule1 Name'>" + dt.Rows[i][0] + "</FL>");
-                    xmlStr.Append("<FL val='Mobile'>" + dt.Rows[i][1] + "</FL>");
-                    xmlStr.Append("<FL val='Name as per UHID'>" + dt.Rows[i][2] + "</FL>");
-                    xmlStr.Append("<FL val='Lab ID Number'>" + dt.Rows[i][3] + "</FL>");
-                    xmlStr.Append("<FL val='Center Name'>" + dt.Rows[i][4] + "</FL>");
+                    xmlStr.Append("<FL val='CustomModule1 Name'>" + SecurityElement.Escape(dt.Rows[i][0].ToString()) + "</FL>");
+                    xmlStr.Append("<FL val='Mobile'>" + SecurityElement.Escape(dt.Rows[i][1].ToString()) + "</FL>");
+                    xmlStr.Append("<FL val='Name as per UHID'>" + SecurityElement.Escape(dt.Rows[i][2].ToString()) + "</FL>");
+                    xmlStr.Append("<FL val='Lab ID Number'>" + SecurityElement.Escape(dt.Rows[i][3].ToString()) + "</FL>");
+                    xmlStr.Append("<FL val='Center Name'>" + SecurityElement.Escape(dt.Rows[i][4].ToString()) + "</FL>");
                     
 
                     xmlStr.Append("</row>");
@@ -109,8 +110,8 @@ public class SyncResultCRM
 
                     string url = Util.getApp("SyncAPIResult");
                     // The XML replaces the "xmldata" placeholder in the configured URL and is also
-                    // sent as the body. Values are not escaped for either XML or the URL.
-                    url = url.Replace("xmldata", xmlStr.ToString());
+                    // sent as the body. Values are escaped for XML, and the XML for the URL.
+                    url = url.Replace("xmldata", Uri.EscapeDataString(xmlStr.ToString()));
                     var httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
 
                     var data = System.Text.Encoding.UTF8.GetBytes(xmlStr.ToString());
@@ -126,6 +127,7 @@ public class SyncResultCRM
 
                     if (httpResponse.StatusCode == HttpStatusCode.OK)
                     {
+                        httpResponse.Close();
                         dl.strPrefix = "Success";
                         dl.GeneralLog("Lab No : " + dt.Rows[i][3].ToString());
 

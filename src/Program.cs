@@ -1,0 +1,9 @@
+using System.ServiceProcess;
+
+public static class Program
+{
+    public static void Main()
+    {
+        ServiceBase.Run(new LabReportService());
+    }
+}
