@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Text;
 using System.Configuration;
 using System.Data;
@@ -11,6 +12,8 @@ using System.Security.Cryptography.X509Certificates;
 /// </summary>
 public class DBmanager
 {
+    private static NameValueCollection changedSettings = new NameValueCollection();
+
     public static string getConString()
     {
         return getApp("ConnectionString_local");
@@ -18,17 +21,19 @@ public class DBmanager
 
     public static string getApp(string str)
     {
-        return ConfigurationManager.AppSettings[str];
+        return changedSettings[str] ?? ConfigurationManager.AppSettings[str];
     }
 
     public static void setApp(string strKey, string strValue)
     {
-        // Writes the setting to the exe's config file and reloads it, so getApp sees the new value.
+        // Writes the setting to the exe's config file and keeps it for getApp in this process, since
+        // Mono's RefreshSection does not reload appSettings.
         Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
         config.AppSettings.Settings.Remove(strKey);
         config.AppSettings.Settings.Add(strKey, strValue);
         config.Save(ConfigurationSaveMode.Modified);
         ConfigurationManager.RefreshSection("appSettings");
+        changedSettings[strKey] = strValue;
     }
 
     /// <summary>
