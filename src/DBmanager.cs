@@ -88,17 +88,21 @@ public class DBmanager
             con.Open();
 
         DataTable Dt = new DataTable();
-        // Takes the first result set only; a query that returns no result set throws here and the
-        // connection is never closed.
-        Dt = MySqlHelper.ExecuteDataset(con, strQuery).Tables[0];
-
-        if (con.State == ConnectionState.Open)
-            con.Close();
-
-        if (con != null)
+        try
         {
-            con.Dispose();
-            con = null;
+            // Takes the first result set only; a query that returns no result set throws here.
+            Dt = MySqlHelper.ExecuteDataset(con, strQuery).Tables[0];
+        }
+        finally
+        {
+            if (con.State == ConnectionState.Open)
+                con.Close();
+
+            if (con != null)
+            {
+                con.Dispose();
+                con = null;
+            }
         }
 
         return Dt;
@@ -111,24 +115,29 @@ public class DBmanager
             con.Open();
 
         DataTable Dt = new DataTable();
-        using (MySqlCommand cmd = new MySqlCommand(strQuery, con))
+        try
         {
-            cmd.CommandType = CommandType.Text;
-            if (parameters != null)
-                cmd.Parameters.AddRange(parameters);
-            using (MySqlDataAdapter da = new MySqlDataAdapter(cmd))
+            using (MySqlCommand cmd = new MySqlCommand(strQuery, con))
             {
-                da.Fill(Dt);
+                cmd.CommandType = CommandType.Text;
+                if (parameters != null)
+                    cmd.Parameters.AddRange(parameters);
+                using (MySqlDataAdapter da = new MySqlDataAdapter(cmd))
+                {
+                    da.Fill(Dt);
+                }
             }
         }
-
-        if (con.State == ConnectionState.Open)
-            con.Close();
-
-        if (con != null)
+        finally
         {
-            con.Dispose();
-            con = null;
+            if (con.State == ConnectionState.Open)
+                con.Close();
+
+            if (con != null)
+            {
+                con.Dispose();
+                con = null;
+            }
         }
 
         return Dt;
@@ -141,15 +150,21 @@ public class DBmanager
         if (con.State == ConnectionState.Closed)
             con.Open();
 
-        string s = Util.GetString(MySqlHelper.ExecuteScalar(con, strQuery));
-
-        if (con.State == ConnectionState.Open)
-            con.Close();
-
-        if (con != null)
+        string s = "";
+        try
         {
-            con.Dispose();
-            con = null;
+            s = Util.GetString(MySqlHelper.ExecuteScalar(con, strQuery));
+        }
+        finally
+        {
+            if (con.State == ConnectionState.Open)
+                con.Close();
+
+            if (con != null)
+            {
+                con.Dispose();
+                con = null;
+            }
         }
 
         return s;
@@ -170,9 +185,18 @@ public class DBmanager
         }
         
         MySqlTransaction MyTrans = con.BeginTransaction();
-        // An exception here leaves the transaction and connection open, since no try/finally wraps
-        // it.
-        int Result = MySqlHelper.ExecuteNonQuery(con, strQuery);
+        int Result;
+        try
+        {
+            Result = MySqlHelper.ExecuteNonQuery(con, strQuery);
+        }
+        catch
+        {
+            // Closing the connection rolls back the open transaction before the error goes on.
+            con.Close();
+            con.Dispose();
+            throw;
+        }
 
 
         if (Result > 0)
@@ -216,12 +240,22 @@ public class DBmanager
 
         MySqlTransaction MyTrans = con.BeginTransaction();
         int Result;
-        using (MySqlCommand cmd = new MySqlCommand(strQuery, con, MyTrans))
+        try
         {
-            cmd.CommandType = CommandType.Text;
-            if (parameters != null)
-                cmd.Parameters.AddRange(parameters);
-            Result = cmd.ExecuteNonQuery();
+            using (MySqlCommand cmd = new MySqlCommand(strQuery, con, MyTrans))
+            {
+                cmd.CommandType = CommandType.Text;
+                if (parameters != null)
+                    cmd.Parameters.AddRange(parameters);
+                Result = cmd.ExecuteNonQuery();
+            }
+        }
+        catch
+        {
+            // Closing the connection rolls back the open transaction before the error goes on.
+            con.Close();
+            con.Dispose();
+            throw;
         }
 
         if (Result > 0)

@@ -157,6 +157,7 @@ public class EmailSender
                 message = message.Replace("{TESTNAME}", TestName);
             }
 
+            MailMessage msg = null;
             try
             {
                 // The date folder is used only when both AllowAttachments and
@@ -173,7 +174,7 @@ public class EmailSender
                 string strUserName = Util.getApp("from_Username");
                 string strFrom = Util.getApp("strFrom");
 
-                MailMessage msg = new MailMessage(strFrom, EmailAddress, subject, message);
+                msg = new MailMessage(strFrom, EmailAddress, subject, message);
 
                 if (typeOfCC == "Panel")
                 {
@@ -260,6 +261,12 @@ public class EmailSender
                 // Marks the whole ledger failed (-1), which the query picks up again today, so
                 // failures are retried on every tick until midnight.
                 db.ExecuteDML("update email_record set isSent=-1,dtSent=now() where LedgerTransactionNo=@LedgerTransactionNo", new MySqlParameter("@LedgerTransactionNo", LedgerTransactionNo));
+            }
+            finally
+            {
+                // Closes the attachment files; Mono's MailMessage.Dispose leaves them open.
+                if (msg != null)
+                    msg.Attachments.Dispose();
             }
         }
         else

@@ -90,9 +90,9 @@ public class SyncResult
         dl.GeneralLog("Sync Start get_zenmerio_data_result");
         System.Data.DataTable dt;
         MySqlConnection conn = new MySqlConnection(Util.getConString());
-        conn.Open();
         try
         {
+            conn.Open();
             dt = Util.getDT("CALL `get_zenmerio_data_result`();",conn);
             if (dt.Rows.Count > 0)
             {
@@ -116,7 +116,19 @@ public class SyncResult
                     string[] TestIDs = TestId.Split(',');
                     // The whole Test_ID string is put into the URL placeholder, so one report
                     // request covers every listed test.
-                    string base64Report = getBase64Report(ReportURLBase64.Replace("TEST_ID", dtRow["Test_ID"].ToString()));
+                    string base64Report;
+                    try
+                    {
+                        base64Report = getBase64Report(ReportURLBase64.Replace("TEST_ID", dtRow["Test_ID"].ToString()));
+                    }
+                    catch (WebException ex)
+                    {
+                        // A report that cannot be fetched fails only this row; it is tried again
+                        // on the next tick and the pass goes on with the next row.
+                        dl.strPrefix = "Error";
+                        dl.GeneralLog("Error at:" + System.DateTime.Now.ToString() + " LabNo:" + dtRow["LedgerTransactionNo"].ToString() + " Error " + ex.Message.ToString());
+                        continue;
+                    }
 
                     DataRow newrow = dtJson.NewRow();
                     newrow["APIAUTHUSER"] = Util.getApp("APIAUTHUSER");
@@ -152,9 +164,21 @@ public class SyncResult
                     var requestStream = httpWebRequest.GetRequestStream();
                     requestStream.Write(data, 0, data.Length);
                     requestStream.Close();
-                    // GetResponse throws on non-2xx statuses. That exception ends the whole pass
-                    // in the catch below, so any rows not yet processed wait for the next tick.
-                    var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                    HttpWebResponse httpResponse;
+                    try
+                    {
+                        httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                    }
+                    catch (WebException ex)
+                    {
+                        // GetResponse throws on non-2xx statuses and timeouts. That fails only
+                        // this row, which is tried again on the next tick; the pass goes on.
+                        if (ex.Response != null)
+                            ex.Response.Close();
+                        dl.strPrefix = "Error";
+                        dl.GeneralLog("Error at:" + System.DateTime.Now.ToString() + " LabNo:" + dtRow["LedgerTransactionNo"].ToString() + " Error " + ex.Message.ToString());
+                        continue;
+                    }
 
                     if (httpResponse.StatusCode == HttpStatusCode.OK)
                     {
@@ -276,9 +300,9 @@ public class SyncResult
         dl.GeneralLog("Sync Start get_garvenix_data_sample_Collection");
         System.Data.DataTable dt;
         MySqlConnection con = new MySqlConnection(Util.getConString());
-        con.Open();
         try
         {
+            con.Open();
             dt = Util.getDT("CALL `get_garvenix_data_sample_Collection`();", con);
             if (dt.Rows.Count > 0)
             {
@@ -316,7 +340,19 @@ public class SyncResult
                     var requestStream = httpWebRequest.GetRequestStream();
                     requestStream.Write(data, 0, data.Length);
                     requestStream.Close();
-                    var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                    HttpWebResponse httpResponse;
+                    try
+                    {
+                        httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                    }
+                    catch (WebException ex)
+                    {
+                        if (ex.Response != null)
+                            ex.Response.Close();
+                        dl.strPrefix = "Error";
+                        dl.GeneralLog("Error at:" + System.DateTime.Now.ToString() + " Test_ID:" + dtRow["Test_ID"].ToString() + " Error " + ex.Message.ToString());
+                        continue;
+                    }
 
                     if (httpResponse.StatusCode == HttpStatusCode.OK)
                     {
@@ -375,9 +411,9 @@ public class SyncResult
         dl.GeneralLog("Sync Start get_zenmerio_sample_reject");
         System.Data.DataTable dt;
         MySqlConnection con = new MySqlConnection(Util.getConString());
-        con.Open();
         try
         {
+            con.Open();
             dt = Util.getDT("CALL `get_zenmerio_sample_reject`();", con);
             if (dt.Rows.Count > 0)
             {
@@ -414,7 +450,19 @@ public class SyncResult
                     var requestStream = httpWebRequest.GetRequestStream();
                     requestStream.Write(data, 0, data.Length);
                     requestStream.Close();
-                    var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                    HttpWebResponse httpResponse;
+                    try
+                    {
+                        httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                    }
+                    catch (WebException ex)
+                    {
+                        if (ex.Response != null)
+                            ex.Response.Close();
+                        dl.strPrefix = "Error";
+                        dl.GeneralLog("Error at:" + System.DateTime.Now.ToString() + " Test_ID:" + dtRow["Test_ID"].ToString() + " Error " + ex.Message.ToString());
+                        continue;
+                    }
 
                     if (httpResponse.StatusCode == HttpStatusCode.OK)
                     {

@@ -76,9 +76,9 @@ public class SyncResultCRM
         dl.GeneralLog(DateTime.Now + " ===> Sync Start sync_result"); 
 
         MySqlConnection conn = new MySqlConnection(Util.getConString());
-        conn.Open();
         try
         {
+            conn.Open();
             DataTable dt;
 
             // This call passes no connection, so the query does not use conn opened above.
@@ -115,15 +115,29 @@ public class SyncResultCRM
                     var httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
 
                     var data = System.Text.Encoding.UTF8.GetBytes(xmlStr.ToString());
-                    httpWebRequest.ContentType = "application/json; encoding=utf-8";
-                    httpWebRequest.MediaType = "application/json";
+                    httpWebRequest.ContentType = "application/xml; encoding=utf-8";
+                    httpWebRequest.MediaType = "application/xml";
                     httpWebRequest.ContentLength = data.Length;
                     httpWebRequest.Accept = "application/json;  encoding=utf-8";
                     httpWebRequest.Method = "POST";
                     var requestStream = httpWebRequest.GetRequestStream();
                     requestStream.Write(data, 0, data.Length);
                     requestStream.Close();
-                    var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                    HttpWebResponse httpResponse;
+                    try
+                    {
+                        httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                    }
+                    catch (WebException ex)
+                    {
+                        // An error status or a timeout fails only this row, which is retried on
+                        // the next tick; the rest of the batch is still sent.
+                        if (ex.Response != null)
+                            ex.Response.Close();
+                        dl.strPrefix = "Failure";
+                        dl.GeneralLog("Lab No : " + dt.Rows[i][3].ToString() + " " + ex.Message.ToString());
+                        continue;
+                    }
 
                     if (httpResponse.StatusCode == HttpStatusCode.OK)
                     {

@@ -31,6 +31,25 @@ public class DBmanagerTests
     }
 
     [Fact]
+    public void AFailedStatementGivesItsConnectionBack()
+    {
+        string conString = Util.getConString();
+        DBmanager.setApp("ConnectionString_local", conString + "Max Pool Size=1;Connection Timeout=3;");
+        try
+        {
+            DBmanager db = new DBmanager();
+            Assert.True(db.ExecuteDML("INSERT INTO f_ledgertransaction(LedgerTransactionNo) VALUES ('D1')"));
+            Assert.Throws<MySqlException>(() => db.ExecuteDML("INSERT INTO f_ledgertransaction(LedgerTransactionNo) VALUES ('D1')"));
+            Assert.Throws<MySqlException>(() => db.ExecuteDML("INSERT INTO f_ledgertransaction(LedgerTransactionNo) VALUES (@No)", new MySqlParameter("@No", "D1")));
+            Assert.True(db.ExecuteDML("INSERT INTO f_ledgertransaction(LedgerTransactionNo) VALUES ('D2')"));
+        }
+        finally
+        {
+            DBmanager.setApp("ConnectionString_local", conString);
+        }
+    }
+
+    [Fact]
     public void SetAppChangesWhatGetAppReadsAndGetHashIsANewHexName()
     {
         string subject = DBmanager.getApp("EmailSubject");

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -80,15 +82,35 @@ public class SyncResultTests
     }
 
     [Fact]
-    public void AnErrorStatusLeavesEveryRowUnmarked()
+    public void AnErrorStatusLeavesOnlyThatRowUnmarked()
     {
-        LabFixture.Sql("INSERT INTO f_ledgertransaction(LedgerTransactionNo,InterfaceLabNo) VALUES ('E1','WO-E1')");
+        LabFixture.Sql("INSERT INTO f_ledgertransaction(LedgerTransactionNo,InterfaceLabNo,PName) VALUES ('E1','WO-FAIL','FAIL'),('E2','WO-E2','Ravi'),('E3','WO-E3','Mira')");
         LabFixture.Sql("INSERT INTO patient_labinvestigation_opd(Test_ID,LedgerTransactionNo,GarvenixID,Approved,SampleReceiveDate,SampleRejectDate) VALUES "
-            + "('E11','E1','G-E11',1,NOW(),NULL),('E12','E1','G-E12',1,NULL,NOW())");
-        string[] keys = { "SyncAPIResult", "SyncAPISampleReceive", "SyncAPISampleReject" };
+            + "('E11','E1','G-FAIL',1,NOW(),NOW()),('E2-FAIL','E2','G-E2',1,NULL,NULL),('E31','E3','G-E31',1,NOW(),NOW())");
+        // A partner that answers 500 to every request whose URL or body holds "FAIL".
+        HttpListener partner = new HttpListener();
+        partner.Prefixes.Add("http://127.0.0.1:" + (new Uri(Util.getApp("WebPath")).Port + 1) + "/");
+        partner.Start();
+        new Thread(() =>
+        {
+            try
+            {
+                while (true)
+                {
+                    HttpListenerContext context = partner.GetContext();
+                    string body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                    context.Response.StatusCode = (context.Request.RawUrl + body).Contains("FAIL") ? 500 : 200;
+                    context.Response.Close();
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }) { IsBackground = true }.Start();
+        string[] keys = { "ReportURLBase64", "SyncAPIResult", "SyncAPISampleReceive", "SyncAPISampleReject" };
         string[] urls = keys.Select(Util.getApp).ToArray();
-        foreach (string key in keys)
-            DBmanager.setApp(key, "http://127.0.0.1:" + new Uri(urls[0]).Port + "/missing");
+        for (int i = 0; i < keys.Length; i++)
+            DBmanager.setApp(keys[i], urls[i].Replace(":" + new Uri(urls[i]).Port + "/", ":" + (new Uri(urls[i]).Port + 1) + "/"));
         try
         {
             new SyncResult().syncResult();
@@ -100,9 +122,10 @@ public class SyncResultTests
         {
             for (int i = 0; i < keys.Length; i++)
                 DBmanager.setApp(keys[i], urls[i]);
+            partner.Close();
         }
 
-        Assert.Equal("0 0", LabFixture.Scalar("SELECT CONCAT(ispush,' ',IsSyncResult) FROM f_ledgertransaction"));
-        Assert.Equal("0", LabFixture.Scalar("SELECT COUNT(*) FROM garvenix_sample_status_data"));
+        Assert.Equal("E1:0 0,E2:0 1,E3:2 1", LabFixture.Scalar("SELECT GROUP_CONCAT(LedgerTransactionNo,':',ispush,' ',IsSyncResult ORDER BY 1) FROM f_ledgertransaction"));
+        Assert.Equal("E31R,E31Y", LabFixture.Scalar("SELECT GROUP_CONCAT(Test_ID,SampleStatus ORDER BY 1) FROM garvenix_sample_status_data"));
     }
 }
