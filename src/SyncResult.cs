@@ -164,21 +164,9 @@ public class SyncResult
                     var requestStream = httpWebRequest.GetRequestStream();
                     requestStream.Write(data, 0, data.Length);
                     requestStream.Close();
-                    HttpWebResponse httpResponse;
-                    try
-                    {
-                        httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                    }
-                    catch (WebException ex)
-                    {
-                        // GetResponse throws on non-2xx statuses and timeouts. That fails only
-                        // this row, which is tried again on the next tick; the pass goes on.
-                        if (ex.Response != null)
-                            ex.Response.Close();
-                        dl.strPrefix = "Error";
-                        dl.GeneralLog("Error at:" + System.DateTime.Now.ToString() + " LabNo:" + dtRow["LedgerTransactionNo"].ToString() + " Error " + ex.Message.ToString());
+                    var httpResponse = getRowResponse(httpWebRequest, "LabNo:" + dtRow["LedgerTransactionNo"].ToString());
+                    if (httpResponse == null)
                         continue;
-                    }
 
                     if (httpResponse.StatusCode == HttpStatusCode.OK)
                     {
@@ -340,19 +328,9 @@ public class SyncResult
                     var requestStream = httpWebRequest.GetRequestStream();
                     requestStream.Write(data, 0, data.Length);
                     requestStream.Close();
-                    HttpWebResponse httpResponse;
-                    try
-                    {
-                        httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                    }
-                    catch (WebException ex)
-                    {
-                        if (ex.Response != null)
-                            ex.Response.Close();
-                        dl.strPrefix = "Error";
-                        dl.GeneralLog("Error at:" + System.DateTime.Now.ToString() + " Test_ID:" + dtRow["Test_ID"].ToString() + " Error " + ex.Message.ToString());
+                    var httpResponse = getRowResponse(httpWebRequest, "Test_ID:" + dtRow["Test_ID"].ToString());
+                    if (httpResponse == null)
                         continue;
-                    }
 
                     if (httpResponse.StatusCode == HttpStatusCode.OK)
                     {
@@ -450,19 +428,9 @@ public class SyncResult
                     var requestStream = httpWebRequest.GetRequestStream();
                     requestStream.Write(data, 0, data.Length);
                     requestStream.Close();
-                    HttpWebResponse httpResponse;
-                    try
-                    {
-                        httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                    }
-                    catch (WebException ex)
-                    {
-                        if (ex.Response != null)
-                            ex.Response.Close();
-                        dl.strPrefix = "Error";
-                        dl.GeneralLog("Error at:" + System.DateTime.Now.ToString() + " Test_ID:" + dtRow["Test_ID"].ToString() + " Error " + ex.Message.ToString());
+                    var httpResponse = getRowResponse(httpWebRequest, "Test_ID:" + dtRow["Test_ID"].ToString());
+                    if (httpResponse == null)
                         continue;
-                    }
 
                     if (httpResponse.StatusCode == HttpStatusCode.OK)
                     {
@@ -573,6 +541,26 @@ public class SyncResult
         }
         else
         {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// GetResponse throws on non-2xx statuses and timeouts. That fails only this row: it is logged,
+    /// null is returned so the pass goes on, and the row is tried again on the next tick.
+    /// </summary>
+    private HttpWebResponse getRowResponse(HttpWebRequest httpWebRequest, string row)
+    {
+        try
+        {
+            return (HttpWebResponse)httpWebRequest.GetResponse();
+        }
+        catch (WebException ex)
+        {
+            if (ex.Response != null)
+                ex.Response.Close();
+            dl.strPrefix = "Error";
+            dl.GeneralLog("Error at:" + System.DateTime.Now.ToString() + " " + row + " Error " + ex.Message.ToString());
             return null;
         }
     }
