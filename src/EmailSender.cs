@@ -85,20 +85,20 @@ public class EmailSender
             string sqlQuery = "SELECT er.LedgerTransactionNo,LOWER(er.EmailAddress) EmailAddress,GROUP_CONCAT(er.Test_ID) TestID, er.PName,GROUP_CONCAT(er.TestName) TestName , er.isHeader, er.isPanel,'' isDoctor,'1' sendnow ,'' BarcodeNo FROM email_record er WHERE er.isSent in (0, -1) and DATE(er.dtEntry)=CURRENT_DATE() AND er.EmailAddress LIKE '%@%.%' GROUP BY er.LedgerTransactionNo,er.ispanel";
             dtSENDMAIL = db.GetDataTable(sqlQuery);
 
-            foreach (DataRow dt in dtSENDMAIL.Rows)
+            foreach (DataRow dr in dtSENDMAIL.Rows)
             {
                 // sendnow is always '1' from the query, so every row is sent.
-                if (Util.GetString(dt["SendNow"]).Trim() == "1")
+                if (Util.GetString(dr["SendNow"]).Trim() == "1")
                 {
                     string typeOfCC;
 
                     // isDoctor is the empty string from the query, so only "1" counts as a
                     // doctor; other non-panel rows are "Patient".
-                    if(Util.GetString(dt["isPanel"]).Trim() != "0")
+                    if(Util.GetString(dr["isPanel"]).Trim() != "0")
                     {
                         typeOfCC = "Panel";
                     }
-                    else if (Util.GetString(dt["isDoctor"]).Trim() == "1")
+                    else if (Util.GetString(dr["isDoctor"]).Trim() == "1")
                     {
                         typeOfCC = "Doctor";
                     }
@@ -107,7 +107,7 @@ public class EmailSender
                         typeOfCC = "Patient";
                     }
 
-                    sendnow(Util.GetString(dt["EmailAddress"]), Util.GetString(dt["TestID"]), Util.GetString(dt["LedgerTransactionNo"]), Util.GetString(dt["PName"]), Util.GetString(dt["TestName"]), Util.GetString(dt["isHeader"]), typeOfCC, Util.GetString(dt["BarcodeNo"]));
+                    sendnow(Util.GetString(dr["EmailAddress"]), Util.GetString(dr["TestID"]), Util.GetString(dr["LedgerTransactionNo"]), Util.GetString(dr["PName"]), Util.GetString(dr["TestName"]), Util.GetString(dr["isHeader"]), typeOfCC, Util.GetString(dr["BarcodeNo"]));
                 }  
             }
 
@@ -129,10 +129,10 @@ public class EmailSender
         // parameter for the upload path.
         string[] testIds = TestID.Split(',');
         MySqlParameter[] testParams = new MySqlParameter[testIds.Length + 1];
-        string smptaddress = "";
+        string testIdPlaceholders = "";
         for (int t = 0; t < testIds.Length; t++)
         {
-            smptaddress += (t == 0 ? "" : ",") + "@TestID" + t;
+            testIdPlaceholders += (t == 0 ? "" : ",") + "@TestID" + t;
             testParams[t] = new MySqlParameter("@TestID" + t, testIds[t]);
         }
         testParams[testIds.Length] = new MySqlParameter("@UploadDocPath", Util.GetString(Util.getApp("UploadDocPath")));
@@ -164,11 +164,11 @@ public class EmailSender
                 // UploadDocPathWithDatePath are "Y"; e.g. "<UploadDocPath>/20240105/file.pdf".
                 if (Util.GetString(Util.getApp("AllowAttachments")) == "Y" && Util.GetString(Util.getApp("UploadDocPathWithDatePath")) == "Y")
                 {
-                    dtAttachedDoc = db.GetDataTable(" SELECT CONCAT(@UploadDocPath,'/',DATE_FORMAT(dtentry,'%Y%m%d'),'/',FileUrl)FileUrl FROM `patient_labinvestigation_attachment` WHERE test_id in (" + smptaddress + ") ", testParams);
+                    dtAttachedDoc = db.GetDataTable(" SELECT CONCAT(@UploadDocPath,'/',DATE_FORMAT(dtentry,'%Y%m%d'),'/',FileUrl)FileUrl FROM `patient_labinvestigation_attachment` WHERE test_id in (" + testIdPlaceholders + ") ", testParams);
                 }
                 else
                 {
-                    dtAttachedDoc = db.GetDataTable(" SELECT CONCAT(@UploadDocPath,'/',FileUrl)FileUrl FROM `patient_labinvestigation_attachment` WHERE test_id in (" + smptaddress + ") ", testParams);
+                    dtAttachedDoc = db.GetDataTable(" SELECT CONCAT(@UploadDocPath,'/',FileUrl)FileUrl FROM `patient_labinvestigation_attachment` WHERE test_id in (" + testIdPlaceholders + ") ", testParams);
                 }
 
                 string strUserName = Util.getApp("from_Username");
