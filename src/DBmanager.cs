@@ -41,14 +41,12 @@ public class DBmanager
     /// </summary>
     public static string getHash()
     {
-        string getFileName = Util.GetString(Guid.NewGuid()).Replace("-", "");
-        return getFileName;
+        return Util.GetString(Guid.NewGuid()).Replace("-", "");
     }
 
     public static MySqlConnection GetMySqlCon()
     {
-        MySqlConnection con = new MySqlConnection(DBmanager.getConString());
-        return con;
+        return new MySqlConnection(DBmanager.getConString());
     }
 
     /// <summary>

@@ -78,12 +78,11 @@ public class EmailSender
         DataLog Log = new DataLog();
         try
         {
-            DataTable dtSENDMAIL = new DataTable();
             // Groups unsent (0) and failed (-1) rows for today by LedgerTransactionNo and isPanel,
             // so each group becomes one email with a comma-joined TestID list. The isDoctor,
             // sendnow and BarcodeNo columns are fixed literals.
             string sqlQuery = "SELECT er.LedgerTransactionNo,LOWER(er.EmailAddress) EmailAddress,GROUP_CONCAT(er.Test_ID) TestID, er.PName,GROUP_CONCAT(er.TestName) TestName , er.isHeader, er.isPanel,'' isDoctor,'1' sendnow ,'' BarcodeNo FROM email_record er WHERE er.isSent in (0, -1) and DATE(er.dtEntry)=CURRENT_DATE() AND er.EmailAddress LIKE '%@%.%' GROUP BY er.LedgerTransactionNo,er.ispanel";
-            dtSENDMAIL = db.GetDataTable(sqlQuery);
+            DataTable dtSENDMAIL = db.GetDataTable(sqlQuery);
 
             foreach (DataRow dr in dtSENDMAIL.Rows)
             {
@@ -122,7 +121,7 @@ public class EmailSender
     private void sendnow(string EmailAddress, string TestID, string LedgerTransactionNo, string PName, string TestName, string Header, string typeOfCC, string BarcodeNo)
     {
         DataLog Log = new DataLog();
-        DataTable dtAttachedDoc = new DataTable();
+        DataTable dtAttachedDoc;
 
 
         // Builds placeholders "@TestID0,@TestID1,..." with one parameter per ID, plus a last

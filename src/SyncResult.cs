@@ -242,7 +242,7 @@ public class SyncResult
                                 dl.strPrefix = "Success";
                                 dl.GeneralLog(DateTime.Now.ToString() + " Data send in JSON; LabNo:" + dtRow["LedgerTransactionNo"].ToString());
 
-                                var streamReader = new StreamReader(httpResponse.GetResponseStream()).ReadToEnd();
+                                new StreamReader(httpResponse.GetResponseStream()).ReadToEnd();
                                 httpResponse.Close();
 
                                 conn.Close();
@@ -337,7 +337,7 @@ public class SyncResult
                         dl.strPrefix = "Success";
                         dl.GeneralLog(DateTime.Now.ToString() + " Sample Lab Receive; Test_ID:" + dtRow["Test_ID"].ToString());
 
-                        var streamReader = new StreamReader(httpResponse.GetResponseStream()).ReadToEnd();
+                        new StreamReader(httpResponse.GetResponseStream()).ReadToEnd();
                         httpResponse.Close();
 
                         StringBuilder strQuery = new StringBuilder();
@@ -437,7 +437,7 @@ public class SyncResult
                         dl.strPrefix = "Success";
                         dl.GeneralLog(DateTime.Now.ToString() + " Sample Rejection; LabNo:" + dtRow["Test_ID"].ToString());
 
-                        var streamReader = new StreamReader(httpResponse.GetResponseStream()).ReadToEnd();
+                        new StreamReader(httpResponse.GetResponseStream()).ReadToEnd();
                         httpResponse.Close();
 
                         StringBuilder strQuery = new StringBuilder();

@@ -89,7 +89,6 @@ public class SyncResultCRM
                 for (var i = 0; i < dt.Rows.Count; i++)
                 {
                     StringBuilder xmlStr = new StringBuilder();
-                    xmlStr = new StringBuilder();
                     xmlStr.Append("<Lab_Entry>");
                     // The CRM expects each record wrapped in Lab_Entry/row. Only one row is sent
                     // per request, so the row number stays at 1.
