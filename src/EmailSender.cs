@@ -248,15 +248,15 @@ public class EmailSender
 
                 // Marks every pending row of the ledger as sent, including groups with another
                 // isPanel value that have not yet gone out.
-                db.ExecuteDML("update email_record set isSent=1,dtSent=now() where LedgerTransactionNo=@LedgerTransactionNo and isSent IN (0,-1);", new MySqlParameter("@LedgerTransactionNo", Util.GetString(LedgerTransactionNo)));
+                db.ExecuteDML("update email_record set isSent=1,dtSent=now() where LedgerTransactionNo=@LedgerTransactionNo and isSent IN (0,-1);", new MySqlParameter("@LedgerTransactionNo", LedgerTransactionNo));
 
                 Log.strPrefix = "Success";
-                Log.GeneralLog(System.DateTime.Now.ToString() + " Email Sent for " + Util.GetString(EmailAddress) + "," + Util.GetString(TestID) + "," + Util.GetString(LedgerTransactionNo));
+                Log.GeneralLog(System.DateTime.Now.ToString() + " Email Sent for " + EmailAddress + "," + TestID + "," + LedgerTransactionNo);
             }
             catch (Exception ex)
             {
                 Log.strPrefix = "Error";
-                Log.GeneralLog(DateTime.Now + "  " + ex.Message.ToString());
+                Log.GeneralLog(DateTime.Now + "  " + ex.Message);
                 // Marks the whole ledger failed (-1), which the query picks up again today, so
                 // failures are retried on every tick until midnight.
                 db.ExecuteDML("update email_record set isSent=-1,dtSent=now() where LedgerTransactionNo=@LedgerTransactionNo", new MySqlParameter("@LedgerTransactionNo", LedgerTransactionNo));
@@ -271,7 +271,7 @@ public class EmailSender
         else
         {
             // No prefix is set, so this line goes to the "_.txt" file.
-            Log.GeneralLog(System.DateTime.Now.ToString() + " Email Not Craeted for: " + Util.GetString(EmailAddress));
+            Log.GeneralLog(System.DateTime.Now.ToString() + " Email Not Craeted for: " + EmailAddress);
         }
 
 

@@ -126,7 +126,7 @@ public class SyncResult
                         // A report that cannot be fetched fails only this row; it is tried again
                         // on the next tick and the pass goes on with the next row.
                         dl.strPrefix = "Error";
-                        dl.GeneralLog("Error at:" + System.DateTime.Now.ToString() + " LabNo:" + dtRow["LedgerTransactionNo"].ToString() + " Error " + ex.Message.ToString());
+                        dl.GeneralLog("Error at:" + System.DateTime.Now.ToString() + " LabNo:" + dtRow["LedgerTransactionNo"].ToString() + " Error " + ex.Message);
                         continue;
                     }
 
@@ -275,7 +275,7 @@ public class SyncResult
            
             if (conn.State == ConnectionState.Open) { conn.Close(); conn.Dispose(); }
             dl.strPrefix = "Error";
-            dl.GeneralLog("Error at:" + System.DateTime.Now.ToString() + " Error " + ex.Message.ToString());
+            dl.GeneralLog("Error at:" + System.DateTime.Now.ToString() + " Error " + ex.Message);
         }
     }
      
@@ -377,7 +377,7 @@ public class SyncResult
             con.Close();
             con.Dispose();
             dl.strPrefix = "Error";
-            dl.GeneralLog("Error at:" + System.DateTime.Now.ToString() + " Error " + ex.Message.ToString());
+            dl.GeneralLog("Error at:" + System.DateTime.Now.ToString() + " Error " + ex.Message);
         }
     }
 
@@ -476,7 +476,7 @@ public class SyncResult
             con.Close();
             con.Dispose();
             dl.strPrefix = "Error";
-            dl.GeneralLog("Error at:" + System.DateTime.Now.ToString() + " Error " + ex.Message.ToString());
+            dl.GeneralLog("Error at:" + System.DateTime.Now.ToString() + " Error " + ex.Message);
         }
     }
 
@@ -519,11 +519,11 @@ public class SyncResult
                     // trailing comma.
                     if (j < ds.Tables[0].Columns.Count - 1)
                     {
-                        JsonString.Append("\"" + HttpUtility.JavaScriptStringEncode(ds.Tables[0].Columns[j].ColumnName.ToString()) + "\":" + "\"" + HttpUtility.JavaScriptStringEncode(ds.Tables[0].Rows[i][j].ToString()) + "\",");
+                        JsonString.Append("\"" + HttpUtility.JavaScriptStringEncode(ds.Tables[0].Columns[j].ColumnName) + "\":" + "\"" + HttpUtility.JavaScriptStringEncode(ds.Tables[0].Rows[i][j].ToString()) + "\",");
                     }
                     else if (j == ds.Tables[0].Columns.Count - 1)
                     {
-                        JsonString.Append("\"" + HttpUtility.JavaScriptStringEncode(ds.Tables[0].Columns[j].ColumnName.ToString()) + "\":" + "\"" + HttpUtility.JavaScriptStringEncode(ds.Tables[0].Rows[i][j].ToString()) + "\"");
+                        JsonString.Append("\"" + HttpUtility.JavaScriptStringEncode(ds.Tables[0].Columns[j].ColumnName) + "\":" + "\"" + HttpUtility.JavaScriptStringEncode(ds.Tables[0].Rows[i][j].ToString()) + "\"");
                     }
                 }
                 /*end Of String*/
@@ -560,7 +560,7 @@ public class SyncResult
             if (ex.Response != null)
                 ex.Response.Close();
             dl.strPrefix = "Error";
-            dl.GeneralLog("Error at:" + System.DateTime.Now.ToString() + " " + row + " Error " + ex.Message.ToString());
+            dl.GeneralLog("Error at:" + System.DateTime.Now.ToString() + " " + row + " Error " + ex.Message);
             return null;
         }
     }

@@ -134,7 +134,7 @@ public class SyncResultCRM
                         if (ex.Response != null)
                             ex.Response.Close();
                         dl.strPrefix = "Failure";
-                        dl.GeneralLog("Lab No : " + dt.Rows[i][3].ToString() + " " + ex.Message.ToString());
+                        dl.GeneralLog("Lab No : " + dt.Rows[i][3].ToString() + " " + ex.Message);
                         continue;
                     }
 
@@ -183,7 +183,7 @@ public class SyncResultCRM
            
             if (conn.State == ConnectionState.Open) { conn.Close(); conn.Dispose(); }
             dl.strPrefix = "Error";
-            dl.GeneralLog("Error at:" + System.DateTime.Now.ToString() + " Error " + ex.Message.ToString());
+            dl.GeneralLog("Error at:" + System.DateTime.Now.ToString() + " Error " + ex.Message);
         }
     }
      
